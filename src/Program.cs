@@ -61,7 +61,7 @@ namespace SimplestCDRipper
             { "16", Bitrate.br16 },
             { "24", Bitrate.br24 },
             { "32", Bitrate.br32 },
-            { "48", Bitrate.br40 },
+            { "48", Bitrate.br48 },
             { "56", Bitrate.br56 },
             { "64", Bitrate.br64 },
             { "80", Bitrate.br80 },
@@ -299,8 +299,8 @@ namespace SimplestCDRipper
             if (opts.Options.ContainsKey("bitrate"))
             {
                 var bitrate = opts.Options["bitrate"].First();
-                // Keys are the kbps numbers the user types; each maps to a Bitrate value by this
-                // table, not by name.
+                // Keys are the kbps numbers the user types; each maps to the Bitrate value of the
+                // same number.
                 if (!BIT_RATE_ARGS.ContainsKey(bitrate))
                 {
                     throw new ArgumentException("Invalid command line argument \"" + bitrate + "\" for switch \"bitrate\"");

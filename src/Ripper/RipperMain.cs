@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using clUtils.io;
 using CSAudioCDRipper;
 using clUtils.log;
 
@@ -246,8 +245,6 @@ namespace SimplestCDRipper.Ripper
         {
             try
             {
-                // No tag properties are set for FLAC, AAC or M4A, yet the "written" line below
-                // still prints for them.
                 if (Conf.FileFormat != Format.FLAC && 
                     Conf.FileFormat != Format.AAC && 
                     Conf.FileFormat != Format.M4A)
@@ -269,9 +266,8 @@ namespace SimplestCDRipper.Ripper
                         Ripper.AddImageFromFile(Conf.AlbumArtPath, "Front Cover Artwork", CSID3TagsLib.ImageType.CoverFront);
                     }
                     Ripper.SetID3Tags(queue.FilePath.FullName);
+                    RippingProgressWriter.WriteLine("\r" + queue.FilePath.Name + ": ID3Tag written.");
                 }
-
-                RippingProgressWriter.WriteLine("\r" + queue.FilePath.Name + ": ID3Tag written.");
             }
             catch (Exception ex)
             {
@@ -517,6 +513,7 @@ namespace SimplestCDRipper.Ripper
                 "Album=\"" + AlbumName + "\"\t" +
                 "Title=\"" + Title + "\"\t" +
                 "Artist=\"" + ArtistName + "\"\t" +
+                "Genre=\"" + Genre + "\"\t" +
                 "Copyright=\"" + Copyright + "\"\t" +
                 $"Year=\"{Year}\"\t" +
                 "Comment=\"" + Comment + "\"";
