@@ -40,7 +40,7 @@ namespace clUtils.util
                 if (arg.StartsWith("--"))
                     def = definitions.FirstOrDefault(d => d.LongSwitch == arg.Substring(2));
                 else if (arg.Length == 2 && arg[0] == '-')
-                    def = definitions.FirstOrDefault(d => d.ShortSwitch != '\0' && d.ShortSwitch == arg[1]);
+                    def = definitions.FirstOrDefault(d => d.ShortSwitch == arg[1]);
 
                 if (def == null)
                 {
