@@ -116,13 +116,11 @@ namespace SimplestCDRipper.Ripper
                 return;
             }
 
-            var len = Ripper.GetTracks(index);
-            foreach (AudioCDRipper.TrackInfo tr in len)
+            var tracks = Ripper.GetTracks(index);
+            foreach (AudioCDRipper.TrackInfo tr in tracks)
             {
                 string strLen = tr.TrackLengthTime.ToString(@"mm\:ss\.fff");
-                string str = string.Format("#{0}, TrackType = \"{1}\", TrackLengthTime = \"{2}\"", tr.TrackNumber, tr.TrackType, strLen);
-
-                writer.WriteLine(str);
+                writer.WriteLine(string.Format("#{0}, TrackType = \"{1}\", TrackLengthTime = \"{2}\"", tr.TrackNumber, tr.TrackType, strLen));
             }
         }
 
