@@ -81,8 +81,7 @@ namespace SimplestCDRipper
         public static void Main(string[] args)
         {
             ILogger logger = LoggerFactory.CreateLogger("clUtils.log.NullLogger");
-            CommandLineOptions opts;
-            opts = CommandLineUtils.Parse(args, CMD_ARGS, true);
+            CommandLineOptions opts = CommandLineUtils.Parse(args, CMD_ARGS, true);
 
             // Help is checked before ParseArgs, so it still works when other switches hold invalid
             // values.
@@ -92,8 +91,7 @@ namespace SimplestCDRipper
                 return;
             }
 
-            RipperConfig conf;
-            conf = ParseArgs(opts);
+            RipperConfig conf = ParseArgs(opts);
 
 
             // Init enumerates drives, so every action below can resolve the target drive index.
